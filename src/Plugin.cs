@@ -70,10 +70,10 @@ namespace M60Sound
             for (int zone = 0; zone < 3; zone++)
             {
                 // Close style uses the close recording everywhere and Room style uses the room
-                // recording everywhere; any other style, such as Auto, uses close only for zone 2,
-                // the open zone.
+                // recording everywhere; any other style, such as Auto, uses close only for the open
+                // zone.
                 float[] source = String.Equals(style, "Close", StringComparison.OrdinalIgnoreCase) ||
-                    zone == 2 && !String.Equals(style, "Room", StringComparison.OrdinalIgnoreCase) ? close : room;
+                    zone == (int)Zone.Open && !String.Equals(style, "Room", StringComparison.OrdinalIgnoreCase) ? close : room;
                 // The gain in dB is zone × boost / 2, so at 2.5 dB Inside gets ×1, Partial gets
                 // 10^0.0625 ≈ 1.155 (+1.25 dB) and Open gets 10^0.125 ≈ 1.334 (+2.5 dB).
                 float gain = (float)Math.Pow(10.0, zone * safeBoost / 40f);
